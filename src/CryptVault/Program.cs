@@ -6,7 +6,7 @@ class Program
 {
     static void Main(string[] args)
     {
-        string storageDirectory = "C:\\Users";
+        string storageDirectory = args.Length > 0 ? args[0] : "C:\\Users";
         bool verbose = true; // Set this to false to disable verbose logging
 
         if (!HttpListener.IsSupported)
