@@ -59,10 +59,10 @@ class FileStorageProtocol
     {
         try
         {
-            string normalizedStorageDirectory = Path.GetFullPath(storageDirectory).TrimEnd('\\');
-            string normalizedFullPath = Path.GetFullPath(fullPath).TrimEnd('\\');
+            string normalizedStorageDirectory = Path.GetFullPath(storageDirectory).TrimEnd(Path.DirectorySeparatorChar);
+            string normalizedFullPath = Path.GetFullPath(fullPath).TrimEnd(Path.DirectorySeparatorChar);
             return normalizedFullPath.Equals(normalizedStorageDirectory, StringComparison.OrdinalIgnoreCase)
-                || normalizedFullPath.StartsWith(normalizedStorageDirectory + "\\", StringComparison.OrdinalIgnoreCase);
+                || normalizedFullPath.StartsWith(normalizedStorageDirectory + Path.DirectorySeparatorChar, StringComparison.OrdinalIgnoreCase);
         }
         catch (Exception)
         {

@@ -7,7 +7,6 @@ using System.Threading;
 // Starts the real program on a temp folder, as the README does, and ends it after the tests.
 public class ServerFixture : IDisposable
 {
-    public readonly Uri BaseUri = new Uri("http://localhost:8080/");
     public readonly HttpClient Client = new HttpClient();
     public readonly string StorageDirectory = Path.Combine(Path.GetTempPath(), "cryptvault-" + Guid.NewGuid().ToString("N"));
     private readonly Process process;

@@ -1,4 +1,4 @@
-using System;
+using System.IO;
 using System.Net;
 using System.Net.Http;
 using System.Threading.Tasks;
@@ -6,6 +6,7 @@ using Xunit;
 
 public class ServerTests : IClassFixture<ServerFixture>
 {
+    private const string Url = "http://localhost:8080"; // the port Program names
     private readonly ServerFixture server;
 
     public ServerTests(ServerFixture server)
@@ -13,10 +14,15 @@ public class ServerTests : IClassFixture<ServerFixture>
         this.server = server;
     }
 
+    private Task<HttpResponseMessage> Get(string path)
+    {
+        return server.Client.GetAsync(Url + path); // sent as written: HttpClient keeps '//' and '%2f'
+    }
+
     [Fact]
     public async Task RootListingNamesEntriesWithoutParentLink()
     {
-        HttpResponseMessage response = await server.Client.GetAsync(server.BaseUri);
+        HttpResponseMessage response = await Get("/");
         string page = await response.Content.ReadAsStringAsync();
 
         Assert.Equal(HttpStatusCode.OK, response.StatusCode);
@@ -24,5 +30,44 @@ public class ServerTests : IClassFixture<ServerFixture>
         Assert.Contains("a.txt", page);
         Assert.Contains(">sub</a>", page);
         Assert.DoesNotContain("Parent Directory", page);
+    }
+
+    [Fact]
+    public async Task SubfolderListingNamesEntriesWithParentLink()
+    {
+        string page = await (await Get("/sub")).Content.ReadAsStringAsync();
+
+        Assert.Contains("b.json", page);
+        Assert.Contains(">inner</a>", page);
+        Assert.Contains("Parent Directory", page);
+    }
+
+    [Theory]
+    [InlineData("/sub/b.json", "application/json")]
+    [InlineData("/a.txt", "text/plain")]
+    [InlineData("/sub/inner/c.unknownext", "application/octet-stream")]
+    public async Task FileDownloadAnswersBytesWithLengthAndType(string path, string mimeType)
+    {
+        HttpResponseMessage response = await Get(path);
+        byte[] expected = File.ReadAllBytes(Path.Combine(server.StorageDirectory, path.Substring(1)));
+
+        Assert.Equal(HttpStatusCode.OK, response.StatusCode);
+        Assert.Equal(expected, await response.Content.ReadAsByteArrayAsync());
+        Assert.Equal(expected.Length, response.Content.Headers.ContentLength);
+        Assert.Equal(mimeType, response.Content.Headers.ContentType.MediaType);
+    }
+
+    [Theory]
+    [InlineData("//etc/passwd")]
+    [InlineData("/..%2f..%2fetc/passwd")]
+    public async Task PathOutsideStorageIsForbidden(string path)
+    {
+        Assert.Equal(HttpStatusCode.Forbidden, (await Get(path)).StatusCode);
+    }
+
+    [Fact]
+    public async Task MissingPathIsNotFound()
+    {
+        Assert.Equal(HttpStatusCode.NotFound, (await Get("/nope")).StatusCode);
     }
 }
