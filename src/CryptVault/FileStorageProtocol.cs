@@ -198,7 +198,7 @@ class FileStorageProtocol
             listing += $@"
                 <div class='dir-item'>
                     <div class='icon'>&#128193;</div>
-                    <div class='name'><a href='/{parentDirectory}'>Parent Directory</a></div>
+                    <div class='name'><a href='/{Path.GetRelativePath(storageDirectory, parentDirectory)}'>Parent Directory</a></div>
                 </div>";
         }
 
@@ -208,7 +208,7 @@ class FileStorageProtocol
             listing += $@"
                 <div class='dir-item'>
                     <div class='icon'>&#128193;</div>
-                    <div class='name'><a href='/{directoryPath}/{dirName}'>{dirName}</a></div>
+                    <div class='name'><a href='/{Path.GetRelativePath(storageDirectory, dir)}'>{dirName}</a></div>
                 </div>";
         }
 
@@ -219,7 +219,7 @@ class FileStorageProtocol
                 <div class='file-item'>
                     <div class='icon'>&#128462;</div>
                     <div class='name'>{fileName}</div>
-                    <a class='download-btn' href='/{directoryPath}/{fileName}' download>Download</a>
+                    <a class='download-btn' href='/{Path.GetRelativePath(storageDirectory, file)}' download>Download</a>
                 </div>";
         }
 

@@ -1,6 +1,8 @@
+using System;
 using System.IO;
 using System.Net;
 using System.Net.Http;
+using System.Text.RegularExpressions;
 using System.Threading.Tasks;
 using Xunit;
 
@@ -69,5 +71,26 @@ public class ServerTests : IClassFixture<ServerFixture>
     public async Task MissingPathIsNotFound()
     {
         Assert.Equal(HttpStatusCode.NotFound, (await Get("/nope")).StatusCode);
+    }
+
+    [Fact]
+    public async Task ListingLinksOpenTheirEntriesAsABrowserResolvesThem()
+    {
+        Uri pageUri = new Uri(Url + "/sub");
+        MatchCollection links = Regex.Matches(await server.Client.GetStringAsync(pageUri), "href='([^']*)'");
+        string[] answers = new string[links.Count];
+        for (int i = 0; i < links.Count; i++)
+        {
+            Uri target = new Uri(pageUri, links[i].Groups[1].Value);
+            Assert.Equal("localhost:8080", target.Authority);
+            answers[i] = await server.Client.GetStringAsync(target);
+        }
+
+        // Parent Directory, then the subfolder, then the file's Download link
+        Assert.Equal(3, answers.Length);
+        Assert.Contains(">sub</a>", answers[0]);
+        Assert.DoesNotContain("Parent Directory", answers[0]);
+        Assert.Contains("c.unknownext", answers[1]);
+        Assert.Equal(File.ReadAllText(Path.Combine(server.StorageDirectory, "sub", "b.json")), answers[2]);
     }
 }
