@@ -141,7 +141,7 @@ class FileStorageProtocol
             <head>
                 <meta charset='UTF-8'>
                 <meta name='viewport' content='width=device-width, initial-scale=1.0'>
-                <title>Directory Listing: {directoryPath}</title>
+                <title>Directory Listing: {WebUtility.HtmlEncode(directoryPath)}</title>
                 <style>
                     body {{
                         background-color: #1a1a1a;
@@ -190,7 +190,7 @@ class FileStorageProtocol
             </head>
             <body>
                 <div class='container'>
-                    <h2>Directory Listing: {directoryPath}</h2>";
+                    <h2>Directory Listing: {WebUtility.HtmlEncode(directoryPath)}</h2>";
 
         if (directoryPath != storageDirectory)
         {
@@ -198,7 +198,7 @@ class FileStorageProtocol
             listing += $@"
                 <div class='dir-item'>
                     <div class='icon'>&#128193;</div>
-                    <div class='name'><a href='/{Path.GetRelativePath(storageDirectory, parentDirectory)}'>Parent Directory</a></div>
+                    <div class='name'><a href='/{Uri.EscapeDataString(Path.GetRelativePath(storageDirectory, parentDirectory)).Replace("%2F", "/")}'>Parent Directory</a></div>
                 </div>";
         }
 
@@ -208,7 +208,7 @@ class FileStorageProtocol
             listing += $@"
                 <div class='dir-item'>
                     <div class='icon'>&#128193;</div>
-                    <div class='name'><a href='/{Path.GetRelativePath(storageDirectory, dir)}'>{dirName}</a></div>
+                    <div class='name'><a href='/{Uri.EscapeDataString(Path.GetRelativePath(storageDirectory, dir)).Replace("%2F", "/")}'>{WebUtility.HtmlEncode(dirName)}</a></div>
                 </div>";
         }
 
@@ -218,8 +218,8 @@ class FileStorageProtocol
             listing += $@"
                 <div class='file-item'>
                     <div class='icon'>&#128462;</div>
-                    <div class='name'>{fileName}</div>
-                    <a class='download-btn' href='/{Path.GetRelativePath(storageDirectory, file)}' download>Download</a>
+                    <div class='name'>{WebUtility.HtmlEncode(fileName)}</div>
+                    <a class='download-btn' href='/{Uri.EscapeDataString(Path.GetRelativePath(storageDirectory, file)).Replace("%2F", "/")}' download>Download</a>
                 </div>";
         }
 

@@ -7,6 +7,7 @@ using System.Threading;
 // Starts the real program on a temp folder, as the README does, and ends it after the tests.
 public class ServerFixture : IDisposable
 {
+    public const string OddName = "Tom's #1 <draft> 100%"; // markup and characters that a URL reserves
     public readonly HttpClient Client = new HttpClient();
     public readonly string StorageDirectory = Path.Combine(Path.GetTempPath(), "cryptvault-" + Guid.NewGuid().ToString("N"));
     private readonly Process process;
@@ -17,6 +18,8 @@ public class ServerFixture : IDisposable
         File.WriteAllText(Path.Combine(StorageDirectory, "a.txt"), "hello");
         File.WriteAllText(Path.Combine(StorageDirectory, "sub", "b.json"), "{\"k\": 1}");
         File.WriteAllText(Path.Combine(StorageDirectory, "sub", "inner", "c.unknownext"), "inner");
+        Directory.CreateDirectory(Path.Combine(StorageDirectory, "sub", OddName));
+        File.WriteAllText(Path.Combine(StorageDirectory, "sub", OddName + ".txt"), "odd");
 
         ProcessStartInfo startInfo = new ProcessStartInfo("dotnet") { RedirectStandardOutput = true };
         startInfo.ArgumentList.Add(Path.Combine(AppContext.BaseDirectory, "CryptVault.dll"));

@@ -42,6 +42,8 @@ public class ServerTests : IClassFixture<ServerFixture>
         Assert.Contains("b.json", page);
         Assert.Contains(">inner</a>", page);
         Assert.Contains("Parent Directory", page);
+        Assert.Contains(">" + WebUtility.HtmlEncode(ServerFixture.OddName) + "</a>", page);
+        Assert.DoesNotContain("<draft>", page);
     }
 
     [Theory]
@@ -86,11 +88,14 @@ public class ServerTests : IClassFixture<ServerFixture>
             answers[i] = await server.Client.GetStringAsync(target);
         }
 
-        // Parent Directory, then the subfolder, then the file's Download link
-        Assert.Equal(3, answers.Length);
+        // Parent Directory first; the subfolders and the files follow in the file system's order
+        Assert.Equal(5, answers.Length);
         Assert.Contains(">sub</a>", answers[0]);
         Assert.DoesNotContain("Parent Directory", answers[0]);
-        Assert.Contains("c.unknownext", answers[1]);
-        Assert.Equal(File.ReadAllText(Path.Combine(server.StorageDirectory, "sub", "b.json")), answers[2]);
+        Assert.Contains(answers, answer => answer.Contains("c.unknownext"));
+        Assert.Contains(answers, answer => answer.Contains(WebUtility.HtmlEncode(ServerFixture.OddName) + "</h2>"));
+        Assert.DoesNotContain(answers, answer => answer.Contains("<draft>"));
+        Assert.Contains(File.ReadAllText(Path.Combine(server.StorageDirectory, "sub", "b.json")), answers);
+        Assert.Contains("odd", answers);
     }
 }
