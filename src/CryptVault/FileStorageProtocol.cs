@@ -198,7 +198,7 @@ class FileStorageProtocol
             listing += $@"
                 <div class='dir-item'>
                     <div class='icon'>&#128193;</div>
-                    <div class='name'><a href='/{Uri.EscapeDataString(Path.GetRelativePath(storageDirectory, parentDirectory)).Replace("%2F", "/")}'>Parent Directory</a></div>
+                    <div class='name'><a href='{GetLink(parentDirectory)}'>Parent Directory</a></div>
                 </div>";
         }
 
@@ -208,7 +208,7 @@ class FileStorageProtocol
             listing += $@"
                 <div class='dir-item'>
                     <div class='icon'>&#128193;</div>
-                    <div class='name'><a href='/{Uri.EscapeDataString(Path.GetRelativePath(storageDirectory, dir)).Replace("%2F", "/")}'>{WebUtility.HtmlEncode(dirName)}</a></div>
+                    <div class='name'><a href='{GetLink(dir)}'>{WebUtility.HtmlEncode(dirName)}</a></div>
                 </div>";
         }
 
@@ -219,7 +219,7 @@ class FileStorageProtocol
                 <div class='file-item'>
                     <div class='icon'>&#128462;</div>
                     <div class='name'>{WebUtility.HtmlEncode(fileName)}</div>
-                    <a class='download-btn' href='/{Uri.EscapeDataString(Path.GetRelativePath(storageDirectory, file)).Replace("%2F", "/")}' download>Download</a>
+                    <a class='download-btn' href='{GetLink(file)}' download>Download</a>
                 </div>";
         }
 
@@ -228,6 +228,12 @@ class FileStorageProtocol
             </body>
             </html>";
         return listing;
+    }
+
+    private string GetLink(string path)
+    {
+        // The path relative to the storage folder, each name URL-encoded and the separators kept
+        return "/" + Uri.EscapeDataString(Path.GetRelativePath(storageDirectory, path)).Replace("%2F", "/");
     }
 
     private string GetMimeType(string filePath)
