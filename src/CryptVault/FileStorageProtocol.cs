@@ -31,7 +31,7 @@ class FileStorageProtocol
             {
                 Console.WriteLine("Unauthorized access attempt.");
             }
-            context.Response.StatusCode = 403; // Forbidden
+            context.Response.StatusCode = (int)HttpStatusCode.Forbidden;
             context.Response.Close();
             return;
         }
@@ -50,7 +50,7 @@ class FileStorageProtocol
             {
                 Console.WriteLine("File not found.");
             }
-            context.Response.StatusCode = 404; // Not Found
+            context.Response.StatusCode = (int)HttpStatusCode.NotFound;
             context.Response.Close();
         }
     }
@@ -78,7 +78,7 @@ class FileStorageProtocol
             string[] directoryEntries = Directory.GetDirectories(directoryPath);
             string listing = GenerateDirectoryListing(directoryPath, fileEntries, directoryEntries);
             byte[] buffer = Encoding.UTF8.GetBytes(listing);
-            context.Response.StatusCode = 200;
+            context.Response.StatusCode = (int)HttpStatusCode.OK;
             context.Response.ContentType = "text/html";
             context.Response.ContentLength64 = buffer.Length;
             context.Response.OutputStream.Write(buffer, 0, buffer.Length);
@@ -90,7 +90,7 @@ class FileStorageProtocol
             {
                 Console.WriteLine("An error occurred while serving the directory listing: " + ex.Message);
             }
-            context.Response.StatusCode = 500; // Internal Server Error
+            context.Response.StatusCode = (int)HttpStatusCode.InternalServerError;
             context.Response.Close();
         }
     }
@@ -103,7 +103,7 @@ class FileStorageProtocol
             using (FileStream fs = File.OpenRead(filePath))
             {
                 // Set the response status code and content type
-                context.Response.StatusCode = 200;
+                context.Response.StatusCode = (int)HttpStatusCode.OK;
                 context.Response.ContentType = GetMimeType(filePath);
 
                 // Set the content length, but do not read the entire file into memory
@@ -128,7 +128,7 @@ class FileStorageProtocol
             {
                 Console.WriteLine("An error occurred while serving the file: " + ex.Message);
             }
-            context.Response.StatusCode = 500; // Internal Server Error
+            context.Response.StatusCode = (int)HttpStatusCode.InternalServerError;
             context.Response.Close();
         }
     }
